@@ -37,9 +37,9 @@ namespace UsersAddedPackageInstaller
             }
             catch 
             {
-                // A failure to start gives -1, but m_exitCode stays empty, so the reported status
-                // is blank.
+                // A failure to start gives -1, reported as the status like any exit code.
                 exitCode = -1;
+                this.m_exitCode = exitCode.ToString();
             }
             return exitCode;
         }

@@ -29,6 +29,14 @@ namespace UsersAddedPackageInstaller.Tests
         }
 
         [Fact]
+        public void ReportsAnExeThatCannotStartAsMinusOne()
+        {
+            File.WriteAllText(Path.Combine(this.m_dir, "setup.exe"), "no run bit");
+
+            Assert.Equal("-1", this.Install("<MsiPackage SourcePath=\"setup.exe\" />").Package[0].InstallStatus);
+        }
+
+        [Fact]
         public void SkipsWhatNoInstallerSupports()
         {
             File.WriteAllText(Path.Combine(this.m_dir, "fix.msp"), string.Empty);
