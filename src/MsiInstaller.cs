@@ -174,8 +174,8 @@ namespace UsersAddedPackageInstaller
                 return true;
             }
 
-            // Throws on a version string that Version cannot parse. The caller catches this around
-            // the whole installer.
+            // Throws on a version string that Version cannot parse. The controller catches this
+            // and records its message as the package's remark.
             Version currentVersion = new Version(prodVersion);
             bool bShallInstall;
 

@@ -423,24 +423,31 @@ namespace UsersAddedPackageInstaller
                     continue;
                 }
 
-                if (!installer.IsValidInstall())
+                try
                 {
-                    pkgResult.Remarks = installer.ReasonToSkip();
-                    continue;
+                    if (!installer.IsValidInstall())
+                    {
+                        pkgResult.Remarks = installer.ReasonToSkip();
+                        continue;
+                    }
+
+                    if (!installer.ShallInstall())
+                    {
+                        pkgResult.Remarks = installer.ReasonToSkip();
+                        continue;
+                    }
+
+                    installer.SetLogPath(pkgResult.InstallLogLoc);
+
+                    int exResult = installer.Execute(pkgDefiniton.Parameters);
+                    if (exResult != 0)
+                    {
+                        pkgResult.InstallStatus = installer.ErrorMessage();
+                    }
                 }
-
-                if (!installer.ShallInstall())
+                catch (Exception ex)
                 {
-                    pkgResult.Remarks = installer.ReasonToSkip();
-                    continue;
-                }
-
-                installer.SetLogPath(pkgResult.InstallLogLoc);
-
-                int exResult = installer.Execute(pkgDefiniton.Parameters);
-                if (exResult != 0)
-                {
-                    pkgResult.InstallStatus = installer.ErrorMessage();
+                    pkgResult.Remarks = ex.Message;
                 }
             }
 

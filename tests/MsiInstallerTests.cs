@@ -52,6 +52,18 @@ namespace UsersAddedPackageInstaller.Tests
         }
 
         [Fact]
+        public void ReportsAnUnparsableVersionAndGoesOn()
+        {
+            this.Msi("setup.msi", "ProductCode", NewCode(), "ProductVersion", "1");
+            this.Exe("setup.exe", "exit 0");
+
+            Results results = this.Install(Package + "<MsiPackage SourcePath=\"setup.exe\" />");
+
+            Assert.Equal(Assert.Throws<ArgumentException>(() => new Version("1")).Message, results.Package[0].Remarks);
+            Assert.Equal("0", results.Package[1].InstallStatus);
+        }
+
+        [Fact]
         public void GivesTheErrorAsStatusWhenTheMsiCannotBeReadAtInstall()
         {
             string path = this.Msi("setup.msi", "ProductCode", NewCode(), "ProductVersion", "1.0.0");
