@@ -203,7 +203,7 @@ namespace UsersAddedPackageInstaller
                 return;
             }
 
-            string destDir = Path.GetDirectoryName(logFile);
+            string destDir = Path.GetDirectoryName(Path.GetFullPath(logFile));
             if (!Directory.Exists(destDir) || string.IsNullOrEmpty(logFile))
             {
                 Environment.Exit(-1);
@@ -216,8 +216,10 @@ namespace UsersAddedPackageInstaller
 
                 pkgController.InstallPackages();
             }
-            catch
+            catch (Exception ex)
             {
+                Console.Error.WriteLine(ex.Message);
+                Environment.Exit(-1);
             }
         }
     }
@@ -395,6 +397,7 @@ namespace UsersAddedPackageInstaller
             }
             catch
             {
+                throw;
             }
         }
 

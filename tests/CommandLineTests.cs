@@ -59,6 +59,7 @@ namespace UsersAddedPackageInstaller.Tests
             Assert.Equal(255, this.Start(Path.Combine(this.m_dir, "none.xml"), report));
             Assert.Equal(255, this.Start(config));
             Assert.Equal(255, this.Start(config, Path.Combine(this.m_dir, "none", "report.xml")));
+            Assert.Equal(255, this.Start(this.Config("<MsiPackage"), report));
 
             Assert.False(File.Exists(report));
         }
