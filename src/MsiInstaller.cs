@@ -202,7 +202,7 @@ namespace UsersAddedPackageInstaller
                 {
                     try
                     {
-                        bShallInstall = !IsProductInstalled(ProductInstallation.GetProducts(upgradeCode, null, UserContexts.All), currentVersion, "UpgradeCode=" + upgradeCode);
+                        bShallInstall = !IsProductInstalled(ProductInstallation.GetRelatedProducts(upgradeCode), currentVersion, "UpgradeCode=" + upgradeCode);
                         return bShallInstall;
                     }
                     catch

@@ -194,9 +194,22 @@ namespace Microsoft.Deployment.WindowsInstaller
         }
 
         /// <summary>
-        /// The recorded products whose ProductCode or UpgradeCode equals productCode.
+        /// The recorded products whose ProductCode equals productCode.
         /// </summary>
         public static IEnumerable<ProductInstallation> GetProducts(string productCode, string userSid, UserContexts context)
+        {
+            return Recorded(0, productCode);
+        }
+
+        /// <summary>
+        /// The recorded products whose UpgradeCode equals upgradeCode.
+        /// </summary>
+        public static IEnumerable<ProductInstallation> GetRelatedProducts(string upgradeCode)
+        {
+            return Recorded(1, upgradeCode);
+        }
+
+        private static IEnumerable<ProductInstallation> Recorded(int line, string code)
         {
             List<ProductInstallation> products = new List<ProductInstallation>();
             string folder = ProductsFolder();
@@ -207,7 +220,7 @@ namespace Microsoft.Deployment.WindowsInstaller
             {
                 // Lines: ProductCode, UpgradeCode, ProductVersion.
                 string[] lines = File.ReadAllLines(file);
-                if (lines.Length == 3 && (lines[0] == productCode || lines[1] == productCode))
+                if (lines.Length == 3 && lines[line] == code)
                 {
                     Version version;
                     Version.TryParse(lines[2], out version);
