@@ -25,7 +25,7 @@ namespace UsersAddedPackageInstaller
                 ProcessStartInfo pstart = new ProcessStartInfo(this.m_packagePath);
                 pstart.Arguments = parameters;
 
-                Process pr = Process.Start(pstart);
+                using Process pr = Process.Start(pstart);
                 // Blocks until the process exits, so packages run one at a time in config order.
                 pr.WaitForExit();
 
