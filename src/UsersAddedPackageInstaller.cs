@@ -360,10 +360,10 @@ namespace UsersAddedPackageInstaller
             m_logFileXml = logFileXml;
             m_currentDirectory = currentDir;
             
-            LoadPackags();
+            LoadPackages();
         }
 
-        private void LoadPackags()
+        private void LoadPackages()
         {
             try
             {
@@ -407,22 +407,22 @@ namespace UsersAddedPackageInstaller
             {
                 results.Package = new List<ResultsPackage>();
             }
-            foreach (var pkgDefiniton in m_packagesToInstall)
+            foreach (var pkgDefinition in m_packagesToInstall)
             {
                 ResultsPackage pkgResult = new ResultsPackage();
 
-                pkgResult.Name = Path.GetFileName(pkgDefiniton.PackagePath);
-                pkgResult.Source = pkgDefiniton.PackagePath;
+                pkgResult.Name = Path.GetFileName(pkgDefinition.PackagePath);
+                pkgResult.Source = pkgDefinition.PackagePath;
                 pkgResult.InstallStatus = "0";
                 pkgResult.InstallLogLoc = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".log");
 
                 results.Package.Add(pkgResult);
 
-                var installer = InstallerFactory.CreateInstaller(pkgDefiniton);
+                var installer = InstallerFactory.CreateInstaller(pkgDefinition);
 
                 if (installer == null)
                 {
-                    pkgResult.Remarks = "Skipping: since no supporting installer is available for item: " + pkgDefiniton.PackagePath;
+                    pkgResult.Remarks = "Skipping: since no supporting installer is available for item: " + pkgDefinition.PackagePath;
                     continue;
                 }
 
@@ -442,7 +442,7 @@ namespace UsersAddedPackageInstaller
 
                     installer.SetLogPath(pkgResult.InstallLogLoc);
 
-                    int exResult = installer.Execute(pkgDefiniton.Parameters);
+                    int exResult = installer.Execute(pkgDefinition.Parameters);
                     if (exResult != 0)
                     {
                         pkgResult.InstallStatus = installer.ErrorMessage();
