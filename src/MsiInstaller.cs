@@ -177,7 +177,6 @@ namespace UsersAddedPackageInstaller
             // Throws on a version string that Version cannot parse. The controller catches this
             // and records its message as the package's remark.
             Version currentVersion = new Version(prodVersion);
-            bool bShallInstall;
 
             string productCode = null;
             // ProductCode takes priority; UpgradeCode is only consulted when the package has no
@@ -186,8 +185,7 @@ namespace UsersAddedPackageInstaller
             {
                 try
                 {
-                    bShallInstall = !IsProductInstalled(ProductInstallation.GetProducts(productCode, null, UserContexts.All), currentVersion, string.Empty);
-                    return bShallInstall;
+                    return !IsProductInstalled(ProductInstallation.GetProducts(productCode, null, UserContexts.All), currentVersion, string.Empty);
                 }
                 catch
                 {
@@ -202,8 +200,7 @@ namespace UsersAddedPackageInstaller
                 {
                     try
                     {
-                        bShallInstall = !IsProductInstalled(ProductInstallation.GetRelatedProducts(upgradeCode), currentVersion, "UpgradeCode=" + upgradeCode);
-                        return bShallInstall;
+                        return !IsProductInstalled(ProductInstallation.GetRelatedProducts(upgradeCode), currentVersion, "UpgradeCode=" + upgradeCode);
                     }
                     catch
                     {
